@@ -251,6 +251,7 @@ namespace Modbus
             /// <param name="response"></param>
             private void GetResponse(ref byte[] response)
             {
+                readlog = response;
                 //Retreive response data
                 for (int i = 0; i < response.Length; i++)
                 {
@@ -936,8 +937,7 @@ namespace Modbus
                 string message = "";
                 try
                 {
-                    // readlog is never filled anywhere in this class, so this always prints its
-                    // single initial zero byte.
+                    // readlog is the buffer of the last reply GetResponse read.
                     for (int i = 0; i < readlog.Length; i++)
                     {
                         // In base 16 each byte is padded to two digits: 0x0A prints as "0A".
@@ -1466,7 +1466,7 @@ namespace Modbus
                     byte[] response = new byte[10 + registers * 2];
                     if (udp)
                     {
-                        UDPServer = new UdpClient("192.168.0.5", 5002);                        
+                        UDPServer = new UdpClient(IPaddress, ports);
                         endp = new IPEndPoint(System.Net.IPAddress.Parse(IPaddress), ports);
                         byte[] message = new byte[12];
                         message[0] = (byte)(id_transaction >> 8);
@@ -1496,11 +1496,9 @@ namespace Modbus
                         response = UDPServer.Receive(ref endp);
                         for (int i = 9; i + 1 < response.Length && q < registers && q < values.Length; i+=2)
                         {
-                            // BitConverter.ToInt16 reads little-endian from offset 9. With MBAP
-                            // (7) + function (1) + byte count (1), register data starts at 9
-                            // big-endian, so each value comes out with its bytes swapped: wire
-                            // bytes 00 01 give 256.
-                            values[q] = BitConverter.ToInt16(response, i);
+                            // With MBAP (7) + function (1) + byte count (1), register data
+                            // starts at 9 big-endian, as in SendFc3: wire bytes 00 01 give 1.
+                            values[q] = (short)((response[i] << 8) | response[i + 1]);
                             q++;
                         }
 
@@ -1547,7 +1545,7 @@ namespace Modbus
                         response[4] = (byte)(((7 + 2 * registers) >> 8));
                         response[5] = (byte)(7 + 2 * registers);
                         response[6] = adres;//1 
-                        // Byte 7, the function code, is never set, so it stays 0.
+                        response[7] = 16;   // запись группы регистров
                         response[8] = (byte)(start >> 8);//2 
                         response[9] = (byte)start;
                         response[10] = (byte)(registers >> 8);//2 
@@ -1601,8 +1599,7 @@ namespace Modbus
                     {
                         UDPServer = new UdpClient(IPaddress, ports);
                         endp = new IPEndPoint(System.Net.IPAddress.Parse(IPaddress), ports);
-                        // Builds the same frame as WriteReg, including the function byte at index
-                        // 7 left at 0.
+                        // Builds the same frame as WriteReg.
                         response[0] = (byte)(id_transaction >> 8);
                         response[1] = (byte)(id_transaction);
                         response[2] = (byte)0;
@@ -1610,6 +1607,7 @@ namespace Modbus
                         response[4] = (byte)(((7 + 2 * registers) >> 8));
                         response[5] = (byte)(7 + 2 * registers);
                         response[6] = adres;//1 
+                        response[7] = 16;   // запись группы регистров
                         response[8] = (byte)(start >> 8);//2 
                         response[9] = (byte)start;
                         response[10] = (byte)(registers >> 8);//2 
