@@ -35,6 +35,11 @@ namespace BrasaVia
         {
         }
 
+        private void apMinim_Click(object sender, RoutedEventArgs e)
+        {
+            WindowState = WindowState.Minimized;
+        }
+
         private void apClosebtn_Click(object sender, RoutedEventArgs e)
         {
             // The window is hidden rather than closed, so the same instance can be shown again.

@@ -53,6 +53,7 @@ namespace BrasaVia
 
 		private void Minim_Click(object sender, RoutedEventArgs e)
 		{
+			WindowState = WindowState.Minimized;
 		}
 
 		private void StackPanel_MouseLeftButtonDown(object sender, MouseButtonEventArgs e)
