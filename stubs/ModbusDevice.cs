@@ -114,7 +114,7 @@ namespace Stubs
         }
 
         // кадр с CRC в конце
-        byte[] Frame(params byte[] body)
+        public byte[] Frame(params byte[] body)
         {
             byte[] frame = new byte[body.Length + 2];
             body.CopyTo(frame, 0);

@@ -40,17 +40,6 @@ namespace BrasaVia.Tests
             return string.Concat(frame.Select(b => b.ToString("X2") + " "));
         }
 
-        byte[] WithCrc(params byte[] body)
-        {
-            byte[] frame = new byte[body.Length + 2];
-            body.CopyTo(frame, 0);
-            byte[] crc = new byte[2];
-            mb.GetCRC(frame, ref crc);
-            frame[frame.Length - 2] = crc[0];
-            frame[frame.Length - 1] = crc[1];
-            return frame;
-        }
-
         [Fact]
         public void PortOpensAndClosesOnce()
         {
@@ -218,8 +207,8 @@ namespace BrasaVia.Tests
             fx.Device.Registers[0x700] = 0x0105;
             short[] v = new short[1];
             Assert.True(mb.SendFc3(Adr, 0x700, 1, ref v, 3, "r"));
-            Assert.Equal(Hex(WithCrc(Adr, 3, 7, 0, 0, 1)), mb.printMessageW(16));
-            Assert.Equal(Hex(WithCrc(Adr, 3, 2, 1, 5)), mb.printMessageR(16));
+            Assert.Equal(Hex(fx.Device.Frame(Adr, 3, 7, 0, 0, 1)), mb.printMessageW(16));
+            Assert.Equal(Hex(fx.Device.Frame(Adr, 3, 2, 1, 5)), mb.printMessageR(16));
         }
     }
 }
