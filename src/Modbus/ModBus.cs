@@ -994,6 +994,8 @@ namespace Modbus
 
             public void clearMessage()
             {
+                writelog = null;
+                readlog = new byte[1];
             }
             #endregion
 
@@ -1067,6 +1069,7 @@ namespace Modbus
                 //Процедура отправки
                 try
                 {
+                    sp.DiscardInBuffer();
                     sp.Write(pak, 0, pak.Length);
                     GetResponse(ref response);
                 }

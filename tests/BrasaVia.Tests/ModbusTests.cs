@@ -168,6 +168,8 @@ namespace BrasaVia.Tests
         public void TimeRestartAndChecks()
         {
             DateTime t = new DateTime(2026, 12, 14, 8, 30, 45);
+            string[] ids = new string[fx.Device.Ids.Length];
+            Assert.True(mb.read_id_device(Adr, 0x0E, 1, 0, ref ids));
             Assert.True(mb.settime(Adr, t));
             Assert.Equal(t, fx.Device.Time);
 
@@ -209,6 +211,9 @@ namespace BrasaVia.Tests
             Assert.True(mb.SendFc3(Adr, 0x700, 1, ref v, 3, "r"));
             Assert.Equal(Hex(fx.Device.Frame(Adr, 3, 7, 0, 0, 1)), mb.printMessageW(16));
             Assert.Equal(Hex(fx.Device.Frame(Adr, 3, 2, 1, 5)), mb.printMessageR(16));
+            mb.clearMessage();
+            Assert.Equal("таймаут", mb.printMessageW(16));
+            Assert.Equal("00 ", mb.printMessageR(16));
         }
     }
 }
