@@ -1470,6 +1470,7 @@ namespace Modbus
                     if (udp)
                     {
                         UDPServer = new UdpClient(IPaddress, ports);
+                        UDPServer.Client.ReceiveTimeout = 1000;   // ответ ждём не дольше секунды
                         endp = new IPEndPoint(System.Net.IPAddress.Parse(IPaddress), ports);
                         byte[] message = new byte[12];
                         message[0] = (byte)(id_transaction >> 8);
@@ -1494,8 +1495,7 @@ namespace Modbus
                         UDPServer.Send(message, 12);
 
                         int q = 0;
-                        // Receive blocks until a datagram arrives and has no timeout set here; the
-                        // UdpClient is not closed, so its socket stays bound.
+                        // Receive throws when no datagram arrives within ReceiveTimeout.
                         response = UDPServer.Receive(ref endp);
                         for (int i = 9; i + 1 < response.Length && q < registers && q < values.Length; i+=2)
                         {
@@ -1514,6 +1514,10 @@ namespace Modbus
                 {
                     modbusStatus = "Ошибка при чтении по ip:" + IPaddress + "  " + err.Message;
                     return false;
+                }
+                finally
+                {
+                    if (UDPServer != null) UDPServer.Close();
                 }
             }
             #endregion
@@ -1538,6 +1542,7 @@ namespace Modbus
                     if (udp)
                     {
                         UDPServer = new UdpClient(IPaddress, ports);
+                        UDPServer.Client.ReceiveTimeout = 1000;   // ответ ждём не дольше секунды
                         endp = new IPEndPoint(System.Net.IPAddress.Parse(IPaddress), ports);
                         response[0] = (byte)(id_transaction >> 8);
                         response[1] = (byte)(id_transaction);
@@ -1578,6 +1583,10 @@ namespace Modbus
                     modbusStatus = "Ошибка при записи по ip:" + IPaddress + "  " + err.Message;
                     return false;
                 }
+                finally
+                {
+                    if (UDPServer != null) UDPServer.Close();
+                }
             }
 
            #endregion
@@ -1601,6 +1610,7 @@ namespace Modbus
                     if (udp)
                     {
                         UDPServer = new UdpClient(IPaddress, ports);
+                        UDPServer.Client.ReceiveTimeout = 1000;   // ответ ждём не дольше секунды
                         endp = new IPEndPoint(System.Net.IPAddress.Parse(IPaddress), ports);
                         // Builds the same frame as WriteReg.
                         response[0] = (byte)(id_transaction >> 8);
@@ -1637,6 +1647,10 @@ namespace Modbus
                 {
                     modbusStatus = "Ошибка при записи по ip:" + IPaddress + "  " + err.Message;
                     return false;
+                }
+                finally
+                {
+                    if (UDPServer != null) UDPServer.Close();
                 }
             }
            #region преобразование архивных данных от различных приборов

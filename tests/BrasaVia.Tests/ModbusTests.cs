@@ -27,7 +27,7 @@ namespace BrasaVia.Tests
             return done();
         }
 
-        // UDP-вызовы ждут ответа без таймаута: тест падает, а не виснет
+        // если UDP-вызов повиснет, тест падает, а не виснет
         static T Within<T>(Func<T> call)
         {
             Task<T> t = Task.Run(call);
@@ -190,6 +190,16 @@ namespace BrasaVia.Tests
             short[] v = new short[4];
             Assert.True(Within(() => mb.ReadReg("127.0.0.1", port, Adr, 0x500, 4, ref v, 3, "u", true)));
             Assert.Equal(new short[] { 5, -6, 7, 0x1234 }, v);
+
+            // прибор молчит: вызовы возвращают ошибку, а не ждут вечно
+            using (var mute = new System.Net.Sockets.UdpClient(new System.Net.IPEndPoint(System.Net.IPAddress.Loopback, 0)))
+            {
+                int silent = ((System.Net.IPEndPoint)mute.Client.LocalEndPoint).Port;
+                Assert.False(Within(() => mb.ReadReg("127.0.0.1", silent, Adr, 0x500, 4, ref v, 3, "u", true)));
+                Assert.StartsWith("Ошибка при чтении по ip:127.0.0.1", mb.modbusStatus);
+                Assert.False(Within(() => mb.WriteReg("127.0.0.1", silent, Adr, 0x500, 2, new short[] { 5, -6 }, true)));
+                Assert.False(Within(() => mb.WriteGroupReg("127.0.0.1", silent, Adr, 0x502, 2, new short[] { 7, 0x1234 }, true)));
+            }
         }
 
         [Fact]
