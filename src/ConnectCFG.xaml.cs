@@ -40,51 +40,60 @@ namespace BrasaVia
 
         private void Button_Click_1(object sender, RoutedEventArgs e)
         {
-            //параметры RS485
-            if (cbPort.SelectedIndex >= 0)
-                Properties.Settings.Default.lastCom = cbPort.Text;
-            // Parse throws on empty or non-numeric text before Save runs, but settings assigned
-            // above are already changed in memory.
-            Properties.Settings.Default.baudRate = Int32.Parse(cbBaud.Text);
-            // Any other text leaves the saved parity as it was. The stop bits switch below works
-            // the same way.
-            switch (cbParity.Text)
+            try
             {
-                case "None":
-                    Properties.Settings.Default.parity = Parity.None;
-                    break;
-                case "Odd":
-                    Properties.Settings.Default.parity = Parity.Odd;
-                    break;
-                case "Even":
-                    Properties.Settings.Default.parity = Parity.Even;
-                    break;
+                //параметры RS485
+                if (cbPort.SelectedIndex >= 0)
+                    Properties.Settings.Default.lastCom = cbPort.Text;
+                // Parse throws on empty or non-numeric text before Save runs; the catch below then
+                // reloads the saved settings, so none assigned above stays changed.
+                Properties.Settings.Default.baudRate = Int32.Parse(cbBaud.Text);
+                // Any other text leaves the saved parity as it was. The stop bits switch below works
+                // the same way.
+                switch (cbParity.Text)
+                {
+                    case "None":
+                        Properties.Settings.Default.parity = Parity.None;
+                        break;
+                    case "Odd":
+                        Properties.Settings.Default.parity = Parity.Odd;
+                        break;
+                    case "Even":
+                        Properties.Settings.Default.parity = Parity.Even;
+                        break;
+                }
+                switch (cbStop.Text)
+                {
+                    case "1":
+                        Properties.Settings.Default.stopBits = StopBits.One;
+                        break;
+                    case "1.5":
+                        Properties.Settings.Default.stopBits = StopBits.OnePointFive;
+                        break;
+                    case "2":
+                        Properties.Settings.Default.stopBits = StopBits.Two;
+                        break;
+                }
+
+                Properties.Settings.Default.dataBits = byte.Parse(cbDataBits.Text);
+                Properties.Settings.Default.writeTimeOut = Int32.Parse(tbTimeout.Text);
+                // Both timeouts come from the one box, and only writeTimeOut is loaded back into it.
+                Properties.Settings.Default.readTimeOut = Int32.Parse(tbTimeout.Text);
+                // Адрес прибора — один байт: 256 и больше не разбираются, как и пустой текст.
+                Properties.Settings.Default.adress = byte.Parse(tbAdress.Text);
+                mw.tAdvant[0].Adress = (byte)Properties.Settings.Default.adress;
+                mw.listDevice.SelectedIndex = 0;
+                ((ListBoxItem)(mw.listDevice.Items[0])).Content = mw.tAdvant[0].Adress;          
+
+                Properties.Settings.Default.Save();
+                Hide();
             }
-            switch (cbStop.Text)
+            catch
             {
-                case "1":
-                    Properties.Settings.Default.stopBits = StopBits.One;
-                    break;
-                case "1.5":
-                    Properties.Settings.Default.stopBits = StopBits.OnePointFive;
-                    break;
-                case "2":
-                    Properties.Settings.Default.stopBits = StopBits.Two;
-                    break;
+                // Сохранённые настройки возвращаются, окно остаётся открытым для исправления.
+                Properties.Settings.Default.Reload();
+                mw.printLog("Ошибка ввода данных", System.Windows.Media.Brushes.IndianRed);
             }
-
-            Properties.Settings.Default.dataBits = byte.Parse(cbDataBits.Text);
-            Properties.Settings.Default.writeTimeOut = Int32.Parse(tbTimeout.Text);
-            // Both timeouts come from the one box, and only writeTimeOut is loaded back into it.
-            Properties.Settings.Default.readTimeOut = Int32.Parse(tbTimeout.Text);
-            Properties.Settings.Default.adress = Int32.Parse(tbAdress.Text);
-            // The byte cast keeps the low 8 bits in an unchecked context, so 300 becomes 44.
-            mw.tAdvant[0].Adress = (byte)Properties.Settings.Default.adress;
-            mw.listDevice.SelectedItem = 0;
-            ((ListBoxItem)(mw.listDevice.Items[0])).Content = mw.tAdvant[0].Adress;          
-
-            Properties.Settings.Default.Save();
-            Hide();
         }
 
         private void cbPort_PreviewMouseLeftButtonDown(object sender, MouseButtonEventArgs e)
