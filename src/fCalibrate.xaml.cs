@@ -32,7 +32,7 @@ namespace BrasaVia
 		bool[] testRun = new bool[4];
 		/// <summary>
 		/// Set only after a test value is confirmed. Any abort button consumes it and then sends
-		/// CALIB_EXIT through BConfirm_Click.
+		/// CALIB_EXIT through the confirm handler of its channel.
 		/// </summary>
 		bool needCancelTest = false;
 
@@ -563,9 +563,8 @@ namespace BrasaVia
 				// therefore needs a mode button pressed again first.
 				mf.tCode = MainWindow.Code.CALIB_EXIT;
 				divider = 1;
-				// BConfirm_Click reads tbFact1 even when this abort belongs to another channel. If
-				// that text does not parse, CALIB_EXIT is not sent, and needCancelTest is already
-				// cleared.
+				// BConfirm_Click reads tbFact1. If that text does not parse, CALIB_EXIT is not sent,
+				// and needCancelTest is already cleared.
 				BConfirm_Click(sender, e);		// принудительно выходим из режима калибровки
 			}
 			cfmPanel1.Visibility = Visibility.Hidden;
@@ -595,8 +594,7 @@ namespace BrasaVia
 		}
 
 		/// <summary>
-		/// Channel 2 abort. The exit request still goes through the channel 1 confirm and its text
-		/// box.
+		/// Channel 2 abort. The exit request goes through the channel 2 confirm and its text box.
 		/// </summary>
 		private void bAbort2_Click(object sender, RoutedEventArgs e)
 		{
@@ -610,14 +608,14 @@ namespace BrasaVia
 					testRun[i] = false;
 				mf.tCode = MainWindow.Code.CALIB_EXIT;
 				divider = 1;
-				BConfirm_Click(sender, e);		// принудительно выходим из режима калибровки
+				bConfirm2_Click(sender, e);		// принудительно выходим из режима калибровки
 			}
 			cfmPanel2.Visibility = Visibility.Hidden;
 			tState.Content = "Выберите тип калибровки";
 		}
 
 		/// <summary>
-		/// Channel 3 abort, with the same channel 1 confirm path.
+		/// Channel 3 abort. The exit request goes through the channel 3 confirm.
 		/// </summary>
 		private void bAbort3_Click(object sender, RoutedEventArgs e)
 		{
@@ -631,14 +629,14 @@ namespace BrasaVia
 					testRun[i] = false;
 				mf.tCode = MainWindow.Code.CALIB_EXIT;
 				divider = 1;
-				BConfirm_Click(sender, e);		// принудительно выходим из режима калибровки
+				bConfirm3_Click(sender, e);		// принудительно выходим из режима калибровки
 			}
 			cfmPanel3.Visibility = Visibility.Hidden;
 			tState.Content = "Выберите тип калибровки";
 		}
 
 		/// <summary>
-		/// Channel 4 abort, with the same channel 1 confirm path.
+		/// Channel 4 abort. The exit request goes through the channel 4 confirm.
 		/// </summary>
 		private void bAbort4_Click(object sender, RoutedEventArgs e)
 		{
@@ -652,7 +650,7 @@ namespace BrasaVia
 					testRun[i] = false;
 				mf.tCode = MainWindow.Code.CALIB_EXIT;
 				divider = 1;
-				BConfirm_Click(sender, e);		// принудительно выходим из режима калибровки
+				bConfirm4_Click(sender, e);		// принудительно выходим из режима калибровки
 			}
 			cfmPanel4.Visibility = Visibility.Hidden;
 			tState.Content = "Выберите тип калибровки";
