@@ -11,7 +11,7 @@ using System.Net.Sockets;
 namespace BrasaVia
 {
 	/// <summary>
-	/// Логика взаимодействия для fCalibrate.xaml
+	/// Логика взаимодействия для calibrate.xaml
 	/// </summary>
 	public partial class fCalibrate : Window
 	{
