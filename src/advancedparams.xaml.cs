@@ -31,7 +31,7 @@ namespace BrasaVia
 			DragMove();
         }
 
-        private void aptbNSens1_Copy1_TextChanged(object sender, TextChangedEventArgs e)
+        private void apMagS_TextChanged(object sender, TextChangedEventArgs e)
         {
         }
 

@@ -176,7 +176,7 @@ namespace BrasaVia
 			}
 		}
 
-		private void BConfirm_Copy2_Click(object sender, RoutedEventArgs e)
+		private void bTest1_Click(object sender, RoutedEventArgs e)
 		{
 			// Entering test mode only prepares the request and shows the input panel. Nothing is
 			// sent until the value is confirmed.
