@@ -298,7 +298,7 @@ namespace Modbus
                         message[8 + 2 * i] = (byte)(values[i]);
                     }
                     //Build outgoing modbus message:
-                    BuildMessage(address, (byte)16, start, registers, ref message);
+                    BuildMessage(address, 16, start, registers, ref message);
                     // Dumps the outgoing frame to the console in hex, one byte per space-separated
                     // pair.
                     int aa =0;
@@ -377,7 +377,7 @@ namespace Modbus
                         message[5] = (byte)(value);
 
                     //Build outgoing modbus message:
-                   Build1Message(address, (byte)6, start, ref message);
+                   Build1Message(address, 6, start, ref message);
                    int aa = 0;
                    while (aa < message.Length) 
                        Console.Write(message[aa++].ToString("x2") + " ");
@@ -524,11 +524,10 @@ namespace Modbus
                     byte[] response = new byte[8];
                     
                    //Read 32 bits cell and invert
-                    byte[] val_byte = new byte[4];
                     // BitConverter.GetBytes follows host byte order, which is little-endian on the
                     // platforms .NET Framework runs on, so val_byte[0] holds the least significant
                     // byte.
-                    val_byte = BitConverter.GetBytes(value);
+                    byte[] val_byte = BitConverter.GetBytes(value);
                     //Add bytecount to message:
                     message[6] = 4;
                     //Put write values into message prior to sending:
@@ -553,7 +552,7 @@ namespace Modbus
                     }
                     
                     //Build outgoing modbus message:                    
-                    BuildMessage(address, (byte)16, start, 2, ref message);
+                    BuildMessage(address, 16, start, 2, ref message);
                     //Send Modbus message to Slave:
                     try
                     {
@@ -708,7 +707,7 @@ namespace Modbus
                         message[8 + 2 * i] = (byte)(values[i]);
                     }
                     //Build outgoing modbus message:
-                    BuildMessage(address, (byte)16, start, registers, ref message);
+                    BuildMessage(address, 16, start, registers, ref message);
                     //Send Modbus message to Slave:
                     try
                     {
@@ -1031,7 +1030,7 @@ namespace Modbus
             }
             #endregion
 
-            #region Settime  Task Not Added
+            #region Settime
             /// <summary>
             /// Установка времени
             /// </summary>
@@ -1110,9 +1109,9 @@ namespace Modbus
                 pak[1] = fc;
                 pak[2] = (byte)(registr >> 8);
                 pak[3] = (byte)registr;
-                pak[4] = (byte)(0 >> 8);
+                pak[4] = 0;
                 // The fixed quantity or value field is 0x0001.
-                pak[5] = (byte)1;
+                pak[5] = 1;
                 GetCRC(pak, ref CRC);
                 pak[6] = CRC[0];
                 pak[7] = CRC[1];
@@ -1167,7 +1166,7 @@ namespace Modbus
 
                             message[0] = address;
                             message[1] = 85;
-                            message[2] = (byte)bytes_file;
+                            message[2] = bytes_file;
                             //Put write values into message prior to sending:
                             for (int i = 0; i < bytes_file; i++)
                             {
@@ -1176,7 +1175,7 @@ namespace Modbus
                                 message[3 + i] = (byte)filename[i];
                             }
                             //завершение имени
-                            message[3 + bytes_file] = (byte)(0);
+                            message[3 + bytes_file] = 0;
 
                             GetCRC(message, ref CRC);
 
@@ -1463,10 +1462,6 @@ namespace Modbus
             {
                 try
                 {
-
-                    // This buffer is replaced by whatever Receive returns, so its size does not
-                    // matter.
-                    byte[] response = new byte[10 + registers * 2];
                     if (udp)
                     {
                         UDPServer = new UdpClient(IPaddress, ports);
@@ -1475,12 +1470,12 @@ namespace Modbus
                         byte[] message = new byte[12];
                         message[0] = (byte)(id_transaction >> 8);
                         message[1] = (byte)(id_transaction);
-                        message[2] = (byte)0;
-                        message[3] = (byte)0;
-                        message[4] = (byte)(0);
+                        message[2] = 0;
+                        message[3] = 0;
+                        message[4] = 0;
                         // MBAP header: transaction id, protocol 0, and length 6 for the unit id
                         // plus the 5-byte read PDU that follows.
-                        message[5] = (byte)(6);
+                        message[5] = 6;
                         message[6] = adres;//1 
                         message[7] = (byte)holdin; //1 
                         message[8] = (byte)(start >> 8);//2 
@@ -1496,7 +1491,7 @@ namespace Modbus
 
                         int q = 0;
                         // Receive throws when no datagram arrives within ReceiveTimeout.
-                        response = UDPServer.Receive(ref endp);
+                        byte[] response = UDPServer.Receive(ref endp);
                         for (int i = 9; i + 1 < response.Length && q < registers && q < values.Length; i+=2)
                         {
                             // With MBAP (7) + function (1) + byte count (1), register data
@@ -1538,42 +1533,40 @@ namespace Modbus
             {
                 try
                 {
-                    byte[] response = new byte[13 + 2 * registers];
+                    byte[] message = new byte[13 + 2 * registers];
                     if (udp)
                     {
                         UDPServer = new UdpClient(IPaddress, ports);
                         UDPServer.Client.ReceiveTimeout = 1000;   // ответ ждём не дольше секунды
                         endp = new IPEndPoint(System.Net.IPAddress.Parse(IPaddress), ports);
-                        response[0] = (byte)(id_transaction >> 8);
-                        response[1] = (byte)(id_transaction);
-                        response[2] = (byte)0;
-                        response[3] = (byte)0;
+                        message[0] = (byte)(id_transaction >> 8);
+                        message[1] = (byte)(id_transaction);
+                        message[2] = 0;
+                        message[3] = 0;
                         // MBAP length = unit id + function + start(2) + count(2) + byte count(1) +
                         // data, that is 7 + 2·registers; 3 registers give 13.
-                        response[4] = (byte)(((7 + 2 * registers) >> 8));
-                        response[5] = (byte)(7 + 2 * registers);
-                        response[6] = adres;//1 
-                        response[7] = 16;   // запись группы регистров
-                        response[8] = (byte)(start >> 8);//2 
-                        response[9] = (byte)start;
-                        response[10] = (byte)(registers >> 8);//2 
-                        response[11] = (byte)registers;
-                        response[12] = (byte)(registers * 2);//2 
+                        message[4] = (byte)(((7 + 2 * registers) >> 8));
+                        message[5] = (byte)(7 + 2 * registers);
+                        message[6] = adres;//1 
+                        message[7] = 16;   // запись группы регистров
+                        message[8] = (byte)(start >> 8);//2 
+                        message[9] = (byte)start;
+                        message[10] = (byte)(registers >> 8);//2 
+                        message[11] = (byte)registers;
+                        message[12] = (byte)(registers * 2);//2 
 
                         for (int i = 0; i < registers; i++)
                         {
                             // Register values are packed big-endian, as on the serial path.
-                            response[13 + 2 * i] = (byte)(values[i] >> 8);
-                            response[14 + 2 * i] = (byte)(values[i]);
+                            message[13 + 2 * i] = (byte)(values[i] >> 8);
+                            message[14 + 2 * i] = (byte)(values[i]);
                         }
                         id_transaction++;
-                        UDPServer.Send(response, 13 + 2 * registers);
+                        UDPServer.Send(message, 13 + 2 * registers);
 
-                        byte[] data = new byte[12];
-
-                            // The reply is received and then ignored, so any datagram counts as
-                            // success.
-                            data = UDPServer.Receive(ref endp);
+                        // The reply is received and then ignored, so any datagram counts as
+                        // success.
+                        UDPServer.Receive(ref endp);
                     }
                     return true;
 
@@ -1606,39 +1599,37 @@ namespace Modbus
             {
                 try
                 {
-                    byte[] response = new byte[13 + 2 * registers];
+                    byte[] message = new byte[13 + 2 * registers];
                     if (udp)
                     {
                         UDPServer = new UdpClient(IPaddress, ports);
                         UDPServer.Client.ReceiveTimeout = 1000;   // ответ ждём не дольше секунды
                         endp = new IPEndPoint(System.Net.IPAddress.Parse(IPaddress), ports);
                         // Builds the same frame as WriteReg.
-                        response[0] = (byte)(id_transaction >> 8);
-                        response[1] = (byte)(id_transaction);
-                        response[2] = (byte)0;
-                        response[3] = (byte)0;
-                        response[4] = (byte)(((7 + 2 * registers) >> 8));
-                        response[5] = (byte)(7 + 2 * registers);
-                        response[6] = adres;//1 
-                        response[7] = 16;   // запись группы регистров
-                        response[8] = (byte)(start >> 8);//2 
-                        response[9] = (byte)start;
-                        response[10] = (byte)(registers >> 8);//2 
-                        response[11] = (byte)registers;
-                        response[12] = (byte)(registers * 2);//2 
+                        message[0] = (byte)(id_transaction >> 8);
+                        message[1] = (byte)(id_transaction);
+                        message[2] = 0;
+                        message[3] = 0;
+                        message[4] = (byte)(((7 + 2 * registers) >> 8));
+                        message[5] = (byte)(7 + 2 * registers);
+                        message[6] = adres;//1 
+                        message[7] = 16;   // запись группы регистров
+                        message[8] = (byte)(start >> 8);//2 
+                        message[9] = (byte)start;
+                        message[10] = (byte)(registers >> 8);//2 
+                        message[11] = (byte)registers;
+                        message[12] = (byte)(registers * 2);//2 
 
                         for (int i = 0; i < registers; i++)
                         {
-                            response[13 + 2 * i] = (byte)(values[i] >> 8);
-                            response[14 + 2 * i] = (byte)(values[i]);
+                            message[13 + 2 * i] = (byte)(values[i] >> 8);
+                            message[14 + 2 * i] = (byte)(values[i]);
                         }
                         id_transaction++;
-                        UDPServer.Send(response, 13 + 2 * registers);
-
-                        byte[] data = new byte[12];
+                        UDPServer.Send(message, 13 + 2 * registers);
 
                         // Any reply datagram counts as success; its contents are not looked at.
-                        data = UDPServer.Receive(ref endp);
+                        UDPServer.Receive(ref endp);
                     }
                     return true;
 
