@@ -131,11 +131,10 @@ namespace BrasaVia
 				// example, 12.34 with divider 2 gives 1234, and 20 with divider 2 gives 2000. Text
 				// that does not parse throws, and the catch block marks the field red, so nothing
 				// is sent.
-				ushort tf1 = (ushort)Math.Round(Double.Parse(tbFact1.Text) * Math.Pow(10, divider));
 				// Every shared field on the main window is written before the worker starts, so
 				// the worker reads one consistent request: value, code set by the mode button, and
 				// channel index.
-				mf.tCalibVal = tf1;
+				mf.tCalibVal = (ushort)Math.Round(Double.Parse(tbFact1.Text) * Math.Pow(10, divider));
 				mf.setCalib = true;
 				mf.tTabs = TabCalib.SelectedIndex;
 				// If the device is not yet in service mode, a mode switch is requested in the same
@@ -256,8 +255,7 @@ namespace BrasaVia
 			try
 			{
 				tbFact2.Foreground = Brushes.Black;
-				ushort tf2 = (ushort)Math.Round(Double.Parse(tbFact2.Text) * Math.Pow(10, divider));
-				mf.tCalibVal = tf2;
+				mf.tCalibVal = (ushort)Math.Round(Double.Parse(tbFact2.Text) * Math.Pow(10, divider));
 				mf.setCalib = true;
 				mf.tTabs = TabCalib.SelectedIndex;
 				if (!(mf.tAdvant[mf.tDev].ServiceMode))
@@ -450,8 +448,7 @@ namespace BrasaVia
 			try
 			{
 				tbFact4.Foreground = Brushes.Black;
-				ushort tf4 = (ushort)Math.Round(Double.Parse(tbFact4.Text) * Math.Pow(10, divider));
-				mf.tCalibVal = tf4;
+				mf.tCalibVal = (ushort)Math.Round(Double.Parse(tbFact4.Text) * Math.Pow(10, divider));
 				mf.setCalib = true;
 				mf.tTabs = TabCalib.SelectedIndex;
 				if (!(mf.tAdvant[mf.tDev].ServiceMode))
@@ -489,8 +486,7 @@ namespace BrasaVia
 			try
 			{
 				tbFact3.Foreground = Brushes.Black;
-				ushort tf3 = (ushort)Math.Round(Double.Parse(tbFact3.Text) * Math.Pow(10, divider));
-				mf.tCalibVal = tf3;
+				mf.tCalibVal = (ushort)Math.Round(Double.Parse(tbFact3.Text) * Math.Pow(10, divider));
 				mf.setCalib = true;
 				mf.tTabs = TabCalib.SelectedIndex;
 				if (!(mf.tAdvant[mf.tDev].ServiceMode))
