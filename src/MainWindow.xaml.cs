@@ -22,7 +22,7 @@ namespace BrasaVia
 
         const ushort REG_MODE = 0x1000;     // режим, за ним концентрации каналов 1-4
         const ushort REG_CALIB = 0x1010;    // код, канал, значение калибровки
-        const ushort REG_GROUP = 0x2000;    // группа канала: REG_GROUP + 0x100 * канал
+        public const ushort REG_GROUP = 0x2000;    // группа канала: REG_GROUP + 0x100 * канал
         const ushort GROUP_SIZE = 15;       // 12 параметров, единица, разрядность % НКПР и мг/м³
         static readonly string[] parNames = { "apDownS", "apTopS", "apMagS", "apTopMgS", "apTAbortS", "apDeathZoneS",
             "snsrDown", "snsrUp", "snsrScale", "snsrDownADC", "snsrUpADC", "snsrType" };

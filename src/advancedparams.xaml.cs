@@ -67,7 +67,7 @@ namespace BrasaVia
                     {
                         // The group address is derived from the selected tab: tab 0 gives 0x2000
                         // and tab 2 gives 0x2200.
-                        mf.group_write = (ushort)(0x2000 + 0x0100 * TabAdv.SelectedIndex);
+                        mf.group_write = (ushort)(MainWindow.REG_GROUP + 0x0100 * TabAdv.SelectedIndex);
                         mf.writeGroup = true;
                         if (!mf.worker.IsBusy) mf.worker.RunWorkerAsync();
                     }
